@@ -68,7 +68,7 @@ namespace Bridge.Common.Configuration
     public static class PolicyService
     {
         public static TePolicy TEPolicy = new();
-        public static bool IsTeLicenseCheckEnabled = true;
+        public static bool IsTeLicenseCheckEnabled { get; private set; } = true;
         public static List<string> FileMonitoringFileExtensions = new();
         public static long MaxMonitoringFileSize;
         public static event Action OnTePolicyChange;
