@@ -38,9 +38,9 @@ namespace WeldeVel.Emulation
             EngineInterface = engineIFace;
             // The first verdict for a file goes to SubmitVerdict; any later verdict for the same
             // file goes through the final-verdict delegate.
-            FileEmulationMachine.KickStart((DetectionVerdict verdict, bool firstlVerdict) =>
+            FileEmulationMachine.KickStart((DetectionVerdict verdict, bool firstVerdict) =>
             {
-                if (firstlVerdict)
+                if (firstVerdict)
                 {
                     EngineInterface.SubmitVerdict(verdict); //fast verdict only
                 }
